@@ -54,12 +54,10 @@ namespace Autodesk.Revit.DB
         /// <summary>Each new element joins its document, where a FilteredElementCollector finds it.</summary>
         public Element(Document document, string name)
         {
-            Document = document;
             Name = name;
             document.Elements.Add(this);
         }
 
-        public Document Document { get; }
         public string Name { get; set; }
     }
 
@@ -89,7 +87,7 @@ namespace Autodesk.Revit.DB
         public bool ShowHeaders { get; set; } = true;
     }
 
-    public enum SectionType { None = -1, Header = 0, Body = 1 }
+    public enum SectionType { Header = 0, Body = 1 }
 
     public class TableData
     {
@@ -280,7 +278,6 @@ namespace Autodesk.Revit.UI
             var data = (PushButtonData)itemData;
             var button = new PushButton
             {
-                Name = data.Name,
                 ItemText = data.Text,
                 AssemblyName = data.AssemblyName,
                 ClassName = data.ClassName
@@ -318,7 +315,6 @@ namespace Autodesk.Revit.UI
 
     public class RibbonItem
     {
-        public string Name { get; set; }
         public string ItemText { get; set; }
     }
 
@@ -331,7 +327,7 @@ namespace Autodesk.Revit.UI
     [Flags]
     public enum TaskDialogCommonButtons { None = 0, Ok = 1 }
 
-    public enum TaskDialogResult { None = 0, Ok = 1, Close = 8 }
+    public enum TaskDialogResult { Ok = 1, Close = 8 }
 
     /// <summary>Writes its texts to the console instead of showing a dialog.</summary>
     public class TaskDialog
