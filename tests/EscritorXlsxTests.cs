@@ -60,7 +60,9 @@ namespace MeldaTro.ExportarTablas.Tests
             Assert.Equal("Habitaciones", celdas["A1"]);
             Assert.Equal("Dimensiones", celdas["C2"]);
             Assert.Equal("Baño & <aseo>", celdas["A5"]);
+            // Without the option every cell keeps its text, headings included.
             Assert.Equal("12,50 m²", celdas["B4"]);
+            Assert.Equal("Área", celdas["B2"]);
             Assert.False(celdas.ContainsKey("A3"));
             Assert.Equal(new[] { "A1:D1", "A2:A3", "B2:B3", "C2:D2" },
                          Parte("xl/worksheets/sheet2.xml").Descendants(Principal + "mergeCell").Select(m => (string)m.Attribute("ref")));
@@ -74,12 +76,6 @@ namespace MeldaTro.ExportarTablas.Tests
             doc.GetUnits().DecimalSymbol = DecimalSymbol.Comma;
             Ejemplo.Habitaciones(doc);
 
-            // Without the option every cell keeps its text.
-            Exportar(doc, false);
-            Assert.Equal("12,50 m²", Celdas(1)["B4"]);
-            Assert.Equal("Área", Celdas(1)["B2"]);
-
-            // With the option, a number moves its unit to the heading.
             Exportar(doc, true);
             Dictionary<string, object> celdas = Celdas(1);
             Assert.Equal(12.5, celdas["B4"]);
