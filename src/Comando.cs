@@ -18,7 +18,7 @@ using Autodesk.Revit.UI;
 
 namespace MeldaTro.ExportarTablas
 {
-    [Transaction(TransactionMode.ReadOnly)]
+    [Transaction(TransactionMode.Manual)]
     public class Comando : IExternalCommand
     {
         private const string Titulo = "Exportar tablas a Excel";
@@ -118,7 +118,7 @@ namespace MeldaTro.ExportarTablas
                 if (ventana.AbrirAlTerminar)
                 {
                     try { Process.Start(new ProcessStartInfo(ventana.Ruta) { UseShellExecute = true }); }
-                    catch { resumen.Show(); }
+                    catch { if (fallas.Count == 0) resumen.Show(); }
                     if (fallas.Count > 0) resumen.Show();
                 }
                 else resumen.Show();
