@@ -57,31 +57,31 @@ namespace MeldaTro.ExportarTablas
         {
             // Every coordinate below sits on a 16-unit grid scaled by this factor: at 32 pixels it
             // is 2, so the rectangle spanning 1 to 15 becomes 2 to 30.
-            double cuantos = lado / 16.0;
+            double escala = lado / 16.0;
             var dib = new DrawingVisual();
             using (DrawingContext dc = dib.RenderOpen())
             {
                 var verde = new SolidColorBrush(Color.FromRgb(0x1D, 0x7A, 0x46));
                 var blanco = Brushes.White;
 
-                dc.DrawRoundedRectangle(verde, null, new Rect(1 * cuantos, 1 * cuantos, 14 * cuantos, 14 * cuantos), 2 * cuantos, 2 * cuantos);
+                dc.DrawRoundedRectangle(verde, null, new Rect(1 * escala, 1 * escala, 14 * escala, 14 * escala), 2 * escala, 2 * escala);
 
                 // Pen widths have floors of 1 here and 1.4 for the arrow so strokes stay visible
                 // at 16 pixels, where the factor is 1.
-                var lapiz = new Pen(blanco, Math.Max(1, cuantos));
-                dc.DrawLine(lapiz, new Point(3 * cuantos, 5.5 * cuantos), new Point(13 * cuantos, 5.5 * cuantos));
-                dc.DrawLine(lapiz, new Point(3 * cuantos, 8.5 * cuantos), new Point(9 * cuantos, 8.5 * cuantos));
-                dc.DrawLine(lapiz, new Point(3 * cuantos, 11.5 * cuantos), new Point(8 * cuantos, 11.5 * cuantos));
-                dc.DrawLine(lapiz, new Point(6.5 * cuantos, 3.5 * cuantos), new Point(6.5 * cuantos, 12.5 * cuantos));
+                var lapiz = new Pen(blanco, Math.Max(1, escala));
+                dc.DrawLine(lapiz, new Point(3 * escala, 5.5 * escala), new Point(13 * escala, 5.5 * escala));
+                dc.DrawLine(lapiz, new Point(3 * escala, 8.5 * escala), new Point(9 * escala, 8.5 * escala));
+                dc.DrawLine(lapiz, new Point(3 * escala, 11.5 * escala), new Point(8 * escala, 11.5 * escala));
+                dc.DrawLine(lapiz, new Point(6.5 * escala, 3.5 * escala), new Point(6.5 * escala, 12.5 * escala));
 
-                var flecha = new Pen(blanco, Math.Max(1.4, 1.6 * cuantos))
+                var flecha = new Pen(blanco, Math.Max(1.4, 1.6 * escala))
                 {
                     StartLineCap = PenLineCap.Round,
                     EndLineCap = PenLineCap.Round
                 };
-                dc.DrawLine(flecha, new Point(9.5 * cuantos, 12.5 * cuantos), new Point(13 * cuantos, 9 * cuantos));
-                dc.DrawLine(flecha, new Point(10.5 * cuantos, 9 * cuantos), new Point(13 * cuantos, 9 * cuantos));
-                dc.DrawLine(flecha, new Point(13 * cuantos, 9 * cuantos), new Point(13 * cuantos, 11.5 * cuantos));
+                dc.DrawLine(flecha, new Point(9.5 * escala, 12.5 * escala), new Point(13 * escala, 9 * escala));
+                dc.DrawLine(flecha, new Point(10.5 * escala, 9 * escala), new Point(13 * escala, 9 * escala));
+                dc.DrawLine(flecha, new Point(13 * escala, 9 * escala), new Point(13 * escala, 11.5 * escala));
             }
 
             // At 96 dpi one unit is one pixel, so the bitmap is exactly lado by lado; Freeze makes
