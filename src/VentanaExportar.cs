@@ -197,14 +197,14 @@ namespace MeldaTro.ExportarTablas
             Poner(grid, opciones, 4);
 
             DockPanel botones = new DockPanel { Margin = new Thickness(0, 14, 0, 0), LastChildFill = false };
-            TextBlock enlace = new TextBlock
+            TextBlock version = new TextBlock
             {
-                Text = "MeldaTro · versión 1.0.2 · gratis",
+                Text = "MeldaTro · versión " + App.Version + " · gratis",
                 Foreground = Suave,
                 VerticalAlignment = VerticalAlignment.Center,
                 FontSize = 12
             };
-            botones.Children.Add(enlace);
+            botones.Children.Add(version);
 
             // IsCancel lets Escape close the window without a true result.
             Button cancelar = new Button
